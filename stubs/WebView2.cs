@@ -30,7 +30,7 @@ namespace Microsoft.Web.WebView2.Core {
       var folder=browserExecutableFolder??Environment.GetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER");
       var p=new Process{StartInfo=new ProcessStartInfo(folder==null?"chromium":Path.Combine(folder,"chromium"),
         "--headless --no-sandbox --disable-gpu --no-first-run --disable-background-networking --disable-component-update --disable-sync --remote-debugging-port=0 --user-data-dir=\""
-        +userDataFolder+"\" "+options?.Arguments+" "+Environment.GetEnvironmentVariable("WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS")+" about:blank"){UseShellExecute=false,RedirectStandardError=true}};
+        +userDataFolder+"\" "+options?.Arguments+" "+Environment.GetEnvironmentVariable("WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS")+" about:blank"){UseShellExecute=false,RedirectStandardError=true,RedirectStandardOutput=true}};
       // Chromium names its DevTools address on stderr, which is read to the end so that it never blocks.
       var address=new TaskCompletionSource<string>();
       p.ErrorDataReceived+=(s,e)=>{var m=Regex.Match(e.Data??"","DevTools listening on ws://([^/]+)");if(m.Success)address.TrySetResult("http://"+m.Groups[1].Value);else if(e.Data==null)address.TrySetException(new Exception("chromium hat sich beendet."));};
@@ -82,7 +82,6 @@ if(g)md.getUserMedia=async c=>{for(let k of['microphone','camera'])if(c[k=='came
     }
     // Calls under way, such as a last release message, reach the page before chromium ends.
     internal void Flush(){try{Task.WaitAll(calls.Values.Select(c=>(Task)c.Task).ToArray(),1000);}catch{}}
-    // Profile's: this stand-in keeps one profile.
     public Task SetPermissionStateAsync(CoreWebView2PermissionKind kind,string origin,CoreWebView2PermissionState state){return Send("Browser.setPermission",new{permission=new{name=kind.ToString().ToLower()},origin,setting=new[]{"prompt","granted","denied"}[(int)state]});}
     public void PostWebMessageAsJson(string webMessageAsJson){Send("Runtime.evaluate",new{expression="chrome.webview._m("+webMessageAsJson+")"});}
     void Completed(bool success){loading=false;Raise(NavigationCompleted,new CoreWebView2EventArgs{IsSuccess=success});}
@@ -101,8 +100,9 @@ if(g)md.getUserMedia=async c=>{for(let k of['microphone','camera'])if(c[k=='came
           break;
         }
         case "Page.windowOpen":
-          if(Raise(NewWindowRequested,new CoreWebView2EventArgs{Uri=(string)p["url"]}).Handled)
-            foreach(var t in await Targets())if((string)t["type"]=="page"&&(string)t["id"]!=frame)await new WebClient().DownloadStringTaskAsync(address+"/json/close/"+t["id"]);
+          if(!Raise(NewWindowRequested,new CoreWebView2EventArgs{Uri=(string)p["url"]}).Handled)break;
+          await Task.Delay(500); // the new page is listed a moment after this event
+          foreach(var t in await Targets())if((string)t["type"]=="page"&&(string)t["id"]!=frame)await new WebClient().DownloadStringTaskAsync(address+"/json/close/"+t["id"]);
           break;
         case "Runtime.bindingCalled":{
           if((string)p["name"]=="__ffpost"){Raise(WebMessageReceived,new CoreWebView2EventArgs{Source=Url,WebMessageAsJson=(string)p["payload"]});break;}
@@ -121,7 +121,7 @@ namespace Microsoft.Web.WebView2.WinForms {
     CoreWebView2Environment environment; Image frame;
     public CoreWebView2 CoreWebView2{get;private set;}
     public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment){
-      this.environment=environment;var core=new CoreWebView2{View=this};await core.Connect(environment.Address);CoreWebView2=core;
+      this.environment=environment;var core=new CoreWebView2{View=this};await core.Connect(environment.Address);CoreWebView2=core;OnResize(null);
     }
     public Uri Source{get{return CoreWebView2==null?null:new Uri(CoreWebView2.Url);}set{CoreWebView2.Send("Page.navigate",new{url=value.ToString()});}}
     public void Reload(){CoreWebView2.Send("Page.reload");}
@@ -130,7 +130,8 @@ namespace Microsoft.Web.WebView2.WinForms {
     }
     internal void Show(byte[] jpeg){frame?.Dispose();frame=Image.FromStream(new MemoryStream(jpeg));Invalidate();}
     protected override void OnPaint(PaintEventArgs e){if(frame!=null)e.Graphics.DrawImage(frame,0,0,frame.Width,frame.Height);}
-    // Frames are drawn 1:1, so clicks land where they are seen.
+    // The page's viewport follows the control, so frames are drawn and clicks land 1:1.
+    protected override void OnResize(EventArgs e){base.OnResize(e);CoreWebView2?.Send("Emulation.setDeviceMetricsOverride",new{width=Width,height=Height,deviceScaleFactor=1,mobile=false});}
     protected override void OnMouseDown(MouseEventArgs e){Focus();Mouse("mousePressed",e);}
     protected override void OnMouseUp(MouseEventArgs e){Mouse("mouseReleased",e);}
     void Mouse(string type,MouseEventArgs e){if(CoreWebView2!=null&&e.Button==MouseButtons.Left)CoreWebView2.Send("Input.dispatchMouseEvent",new{type,x=e.X,y=e.Y,button="left",clickCount=1});}

@@ -1,5 +1,5 @@
-# Stand-in for the Feuerfunk radio server: its page (funk.html) and API on 127.0.0.1, http on 14321 (self-test)
-# and https on 14322 (where funk.example is mapped). One user, admin. Usage: python3 stubs/funk.py PASSWORD
+# Stand-in for the Feuerfunk radio server: funk.html and its API on 127.0.0.1, http on 14321 (self-test) and
+# https on 14322 (funk.example). One user, admin. Usage: python3 stubs/funk.py PASSWORD
 import http.server, json, secrets, ssl, subprocess, sys, tempfile, threading
 
 PAGE = open(__file__.replace(".py", ".html"), "rb").read()

@@ -33,7 +33,8 @@ static void *listen(void *unused) {
     while (XPending(display)) {
       XEvent e; XNextEvent(display, &e);
       for (int id = 0; id < 8 && (e.type == KeyPress || e.type == KeyRelease); id++) {
-        if (!keys[id].hwnd || keys[id].code != e.xkey.keycode || keys[id].mods != (e.xkey.state & (Mod1Mask | ControlMask | ShiftMask))) continue;
+        /* a release counts even after its modifiers */
+        if (!keys[id].hwnd || keys[id].code != e.xkey.keycode || (e.type == KeyPress && keys[id].mods != (e.xkey.state & (Mod1Mask | ControlMask | ShiftMask)))) continue;
         int repeat = keys[id].down && e.type == KeyPress;
         if (!(keys[id].down = e.type == KeyPress) || (repeat && keys[id].norepeat)) continue;
         XEvent c = { .xclient = { .type = ClientMessage, .window = keys[id].hwnd, .message_type = post, .format = 32 } };

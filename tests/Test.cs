@@ -1,5 +1,4 @@
-// Feuerfunk's jobs under Xvfb against stubs/funk.py: its self-test, then the real form in normal mode, driven
-// through its own controls, xdotool key presses and script in its browser control.
+// Feuerfunk's jobs against stubs/funk.py: the self-test, then the form driven by its controls, xdotool and page script.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -57,7 +56,7 @@ class Test {
       &&await Until(()=>hint.Text=="Hotkey erkannt: F8 · Funk ist noch nicht bereit","!talking"));
     Choose("F9",true,false);
     Check("Taste gespeichert, geladen, fehlerhafte Datei übergangen",Restored()=="F9+Strg"&&Restored("F3","1","0")=="F8");
-    // While "Hotkey aktiv" is off another client can take the key, so switching on again is refused.
+    // While off, another client can take the key, so switching on is refused.
     var active=Find<CheckBox>("Hotkey aktiv");active.Checked=false;var freed=Hold(2,0x78,out holder);active.Checked=true;
     freed&=hint.Text.StartsWith("Taste bereits belegt");holder.Kill();holder.WaitForExit();active.Checked=false;active.Checked=true;
     Check("Hotkey aus gibt die Taste frei, an nimmt sie wieder",freed&&hint.Text=="Aktiv: Strg + F9 · Gedrückt halten = sprechen");
@@ -70,11 +69,11 @@ class Test {
     Key("keyup F9");var key=await UntilJs(released);
     Key("keyup ctrl");Key("keydown ctrl+F9");await UntilJs("talking");Key("keyup ctrl");
     Check("Loslassen der Taste oder von Strg beendet",key&&await UntilJs(released));
-    Key("keyup F9");Key("keydown ctrl+F9");await UntilJs("talking");type.GetField("started",Private).SetValue(form,DateTime.UtcNow.AddSeconds(-59));
-    Check("Senden endet nach 58 Sekunden",await UntilJs(released));
+    Key("keyup F9");Key("keydown ctrl+F9");key=await UntilJs("talking");type.GetField("started",Private).SetValue(form,DateTime.UtcNow.AddSeconds(-59));
+    Check("Senden endet nach 58 Sekunden",key&&await UntilJs(released));
     Key("keyup ctrl+F9");
 
-    // The page's own reports are silenced, so that only these reach the status line.
+    // The page's own reports are silenced, so only these reach the status line.
     await Js("P=chrome.webview.postMessage;chrome.webview.postMessage=()=>{}");
     bool all=true;var on="ready:false,talk:false,online:true,micReady:true";
     foreach(var s in new[]{on+"|Bitte Ton testen / einschalten drücken.",on+",audioRunning:true,vehicleReady:false|Bitte im Funkgerät ein Fahrzeug auswählen.",
@@ -89,14 +88,14 @@ class Test {
 
     await Js("X=1");seen.Clear();Find<Button>("Mikrofon freigeben").PerformClick();
     Check("Mikrofon freigeben: Status, neu geladen",await Shown("Mikrofon ist für Feuerfunk freigegeben.")&&await UntilJs("document.readyState=='complete'&&!window.X"));
-    server.Kill();server.WaitForExit();var offline=await Shown(Wait+"Keine Verbindung zum Funkserver.");Find<Button>("Neu laden").PerformClick();
+    server.Kill();server.WaitForExit();var offline=await Shown(Wait+"Keine Verbindung zum Funkserver.");seen.Clear();Find<Button>("Neu laden").PerformClick();
     Check("Ohne Server: keine Verbindung, Neu laden scheitert",offline&&await Shown("Server nicht erreichbar. Bitte Neu laden drücken."));
   }
 
   static bool SelfTest(string browserFolder,string result){
     var report=Path.GetTempFileName();var start=new ProcessStartInfo("mono","build/Feuerfunk.exe --self-test"){UseShellExecute=false};var env=start.EnvironmentVariables;
     env["FEUERFUNK_TEST_PASSWORD"]=Password;env["FEUERFUNK_TEST_REPORT"]=report;env["WEBVIEW2_BROWSER_EXECUTABLE_FOLDER"]=browserFolder;
-    Process.Start(start).WaitForExit(120000);
+    var run=Process.Start(start);if(!run.WaitForExit(120000))run.Kill();
     return File.ReadAllText(report).Contains(result);
   }
 
