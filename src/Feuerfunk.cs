@@ -24,7 +24,7 @@ class Feuerfunk : Form {
   readonly JavaScriptSerializer json=new JavaScriptSerializer();
   readonly string folder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Feuerfunk");
   readonly bool test; readonly string address;
-  int hotkeyId=1; uint key=0x77, mods=0; bool registered, ready, desired, sent, initialized, testHeld, testLogin;
+  int hotkeyId=1; uint key=(uint)Keys.F8, mods=0; bool registered, ready, desired, sent, initialized, testHeld, testLogin;
   DateTime lastSend=DateTime.MinValue, started;
 
   public Feuerfunk(bool selftest){
@@ -131,7 +131,7 @@ class Feuerfunk : Form {
     Keys k=(Keys)Enum.Parse(typeof(Keys),(string)keys.SelectedItem);uint vk=(uint)k;uint m=(uint)((ctrl.Checked?2:0)|(alt.Checked?1:0)|(shift.Checked?4:0));
     // Modifier bits are 1 Alt, 2 Ctrl and 4 Shift. A letter key needs Ctrl or Alt, and Shift alone
     // is refused.
-    if((int)k>=65&&(int)k<=90&&(m&3)==0){hint.Text="Für Buchstaben bitte zusätzlich Strg oder Alt wählen.";return;}
+    if(k>=Keys.A&&k<=Keys.Z&&(m&3)==0){hint.Text="Für Buchstaben bitte zusätzlich Strg oder Alt wählen.";return;}
     if(registered&&key==vk&&mods==m){hint.Text="Aktiv: "+KeyLabel()+" · Gedrückt halten = sprechen";return;}
     int next=hotkeyId==1?2:1;
     // The new combination is registered under the other of ids 1 and 2 before the old one is
@@ -153,9 +153,9 @@ class Feuerfunk : Form {
   bool Down(int k){return (GetAsyncKeyState(k)&0x8000)!=0;}
   void Tick(){
     // WM_HOTKEY only reports the press, so release is found by polling every 40 ms. Letting go of
-    // the key or any chosen Ctrl (0x11), Alt (0x12) or Shift (0x10) ends talking. testHeld skips
+    // the key or any chosen Ctrl, Alt or Shift ends talking. testHeld skips
     // this check because the self-test presses no real key.
-    if(desired&&!testHeld&&(!Down((int)key)||((mods&2)>0&&!Down(0x11))||((mods&1)>0&&!Down(0x12))||((mods&4)>0&&!Down(0x10))))desired=false;
+    if(desired&&!testHeld&&(!Down((int)key)||((mods&2)>0&&!Down((int)Keys.ControlKey))||((mods&1)>0&&!Down((int)Keys.Menu))||((mods&4)>0&&!Down((int)Keys.ShiftKey))))desired=false;
     // Talking stops after 58 seconds even if the key is still held.
     if(desired&&(DateTime.UtcNow-started).TotalSeconds>58)desired=false;
     if(!initialized||!Trusted(browser.Source==null?"":browser.Source.ToString()))return;
